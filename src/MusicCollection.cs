@@ -128,6 +128,7 @@ namespace MusicImporter
             filename = filename.Replace(MusicImporter.KEY_ALBUM, file.Album);
             filename = filename.Replace(MusicImporter.KEY_TITLE, file.Title);
             filename = filename.Replace(MusicImporter.KEY_YEAR, file.Year.ToString());
+            filename = filename.Replace(MusicImporter.KEY_2YEAR, string.Format("{0:00}", file.Year % 100));
 
             //replace not permitted signs
             filename = filename.Replace('<', '_');
@@ -161,6 +162,7 @@ namespace MusicImporter
             path = path.Replace(MusicImporter.KEY_ALBUM, TagPathPart(file.Album));
             path = path.Replace(MusicImporter.KEY_TITLE, TagPathPart(file.Title));
             path = path.Replace(MusicImporter.KEY_YEAR,file.Year.ToString());
+            path = path.Replace(MusicImporter.KEY_2YEAR, string.Format("{0:00}", file.Year % 100));
 
             //replace not permitted signs
             path = path.Replace('<', '_');
@@ -195,9 +197,7 @@ namespace MusicImporter
         }
 
         /// <summary>
-        /// Renames each file in its current folder only if the new name has no folder part; the
-        /// name is used as given to the move, so relative names resolve against the working
-        /// directory.
+        /// Renames each file in its current folder.
         /// </summary>
         public bool Restructure(string renamePattern)
         {
@@ -213,13 +213,13 @@ namespace MusicImporter
 
                 try
                 {
-                    file.MoveTo(newfilename);
+                    file.MoveTo(file.Filename.Substring(0, file.Filename.Length - file.Basename.Length) + newfilename);
                 }
                 catch (Exception e)
                 {
-                    // Errors are reported per file and processing continues; the returned flag is
-                    // never set.
+                    // Errors are reported per file, processing continues and the call returns true.
                     StatusStringHandler(file.Basename + ": " + e.Message);
+                    error = true;
                 }
 
                 // Progress is rounded to the nearest percent, e.g. file 1 of 3 reports 33 and the
@@ -255,6 +255,7 @@ namespace MusicImporter
                 catch (Exception e)
                 {
                     StatusStringHandler(file.Basename + ": " + e.Message);
+                    error = true;
                 }
 
                 StatusPercentHandler(Convert.ToInt32(((double)i + 1) / (double)count * 100));
@@ -286,6 +287,7 @@ namespace MusicImporter
                 catch (Exception e)
                 {
                     StatusStringHandler(e.Message);
+                    error = true;
                     continue;
                 }
 
@@ -296,6 +298,7 @@ namespace MusicImporter
                 catch (Exception e)
                 {
                     StatusStringHandler(file.Basename + ": " + e.Message);
+                    error = true;
                 }
 
                 StatusPercentHandler(Convert.ToInt32(((double)i + 1) / (double)count * 100));

@@ -28,9 +28,8 @@ namespace MusicImporter
 
         public string Basename
         {
-            // Takes text after the last backslash only, so a path using forward slashes returns
-            // unchanged.
-            get { return filename.Substring(filename.LastIndexOf('\\') + 1); }
+            // Takes text after the last backslash or forward slash.
+            get { return filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1); }
         }
 
         public string Suffix
@@ -108,8 +107,8 @@ namespace MusicImporter
 
         public void MoveTo(string path)
         {
-            // Comparison ignores case, so a rename that only changes letter case is skipped.
-            if (string.Compare(path, filename, true) == 0)
+            // Comparison respects case, so a rename that only changes letter case still moves.
+            if (string.Compare(path, filename, false) == 0)
                 return;
 
             bool donotdelete = false;
