@@ -176,6 +176,7 @@ namespace MusicImporter
             path = path.Replace('%', '_');
             path = path.Replace('#', '_');
             path = path.Replace('$', '_');
+            path = path.Replace('?', '_');
 
             //folder names made only of dots would leave the root folder
             string[] parts = path.Split('\\');

@@ -5,7 +5,8 @@ using TagLib;
 namespace MusicImporter
 {
     /// <summary>
-    /// Wraps one audio file and its tag; the tag object is reloaded whenever the file moves.
+    /// Wraps one audio file and its tag; the tag object is reopened whenever the file moves and
+    /// keeps the edits not yet saved.
     /// </summary>
     public class MusicFile
     {
@@ -130,9 +131,12 @@ namespace MusicImporter
 
             filename = file.FullName;
 
-            // Reopen the tag at the new location so later saves write to the moved or copied file.
+            // Reopen the tag at the new location so later saves write to the moved or copied file,
+            // and carry over the edits not yet saved.
+            Tag edited = tag;
             tagfile = TagLib.File.Create(filename);
             tag = tagfile.Tag;
+            edited.CopyTo(tag, true);
 
             // Thrown only after the object already points at the copy, so callers still see the
             // new location.

@@ -113,11 +113,12 @@ namespace MusicImporter.Tests
         [Fact]
         public void RestructuredPathname()
         {
-            var collection = Load(Mp3("a.mp3", 1, "Artist", "Album", "One", 2005), Mp3("b.mp3", 1, "AC\\DC", "..", "Two"));
+            var collection = Load(Mp3("a.mp3", 1, "Artist", "Album", "One", 2005), Mp3("b.mp3", 1, "AC\\DC", "..", "Why?"));
 
             Assert.Equal("\\root\\Artist\\Album\\", collection.GetRestructuredPathname(0, "\\root", "<artist>\\<album>"));
             Assert.Equal("\\root\\05\\", collection.GetRestructuredPathname(0, "\\root\\", "<2year>"));
             Assert.Equal("\\root\\AC_DC\\__\\", collection.GetRestructuredPathname(1, "\\root", "<artist>\\<album>"));
+            Assert.Equal("\\root\\Why_\\", collection.GetRestructuredPathname(1, "\\root", "<title>"));
         }
 
         [Fact]
@@ -198,12 +199,15 @@ namespace MusicImporter.Tests
             Assert.Equal("New Title", reopened.Title);
             Assert.Equal(1984u, reopened.Year);
 
+            // An edit made before the move is kept and saved after it.
+            file.Album = "Unsaved";
             file.MoveTo(dir + "b.mp3");
             file.Title = "Moved";
             file.Save();
 
             Assert.Equal(new[] { "b.mp3" }, NamesIn(dir));
             Assert.Equal("Moved", new MusicFile(dir + "b.mp3").Title);
+            Assert.Equal("Unsaved", new MusicFile(dir + "b.mp3").Album);
         }
     }
 }
