@@ -225,7 +225,7 @@ namespace MusicImporter
 
                 // Progress is rounded to the nearest percent, e.g. file 1 of 3 reports 33 and the
                 // last reports 100.
-                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / (double)count * 100));
+                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / count * 100));
             }
 
             return error;
@@ -259,7 +259,7 @@ namespace MusicImporter
                     error = true;
                 }
 
-                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / (double)count * 100));
+                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / count * 100));
             }
 
             return error;
@@ -302,7 +302,7 @@ namespace MusicImporter
                     error = true;
                 }
 
-                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / (double)count * 100));
+                StatusPercentHandler(Convert.ToInt32(((double)i + 1) / count * 100));
             }
 
             return error;
